@@ -1,0 +1,24 @@
+using System;
+
+namespace Fenlario.NET.Sdk.Comm
+{
+   public sealed class TransportId : IEquatable<TransportId>
+   {
+      public TransportId(string value)
+      {
+         Value = value;
+      }
+
+      public string Value { get; }
+
+      public override string ToString() => Value;
+      public override bool Equals(object obj) => Equals(obj as TransportId);
+      /// <summary>
+      /// Comparison ignores case using invariant culture; GetHashCode uses the same comparer so
+      /// equal ids hash alike. A null Value equals another null Value.
+      /// </summary>
+      public bool Equals(TransportId other)   => other        != null && string.Equals(Value, other.Value, StringComparison.InvariantCultureIgnoreCase);
+
+      public override int GetHashCode() => StringComparer.InvariantCultureIgnoreCase.GetHashCode(Value);
+   }
+}

@@ -1,0 +1,47 @@
+using Fenlario.NET.Sdk.ToolsAndHelpers;
+using System;
+using System.Runtime.Serialization;
+
+namespace Fenlario.NET.Sdk.Core
+{
+    /// <summary>
+    /// The device has been disconnected from the computer.
+    /// </summary>
+    /// <seealso cref="Fenlario.NET.Sdk.ToolsAndHelpers.FenlarioException" />
+    [Serializable]
+    public class DeviceDisconnectedException : FenlarioException
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DeviceDisconnectedException"/> class.
+        /// </summary>
+        public DeviceDisconnectedException()
+            : this("The device has been disconnected.")
+        {
+        }
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DeviceDisconnectedException"/> class.
+        /// </summary>
+        /// <param name="message">The error message that explains the reason for the exception.</param>
+        public DeviceDisconnectedException(string message)
+            : this(message, null)
+        {
+        }
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DeviceDisconnectedException" /> class.
+        /// </summary>
+        /// <param name="message">The message that describes the error.</param>
+        /// <param name="innerException">The exception that is the cause of the current exception, or null if no inner exception is specified.</param>
+        public DeviceDisconnectedException(string message, Exception innerException)
+            : base(message, innerException, ErrorType.DeviceError)
+        {
+        }
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DeviceDisconnectedException"/> class.
+        /// </summary>
+        /// <param name="info">The <see cref="T:System.Runtime.Serialization.SerializationInfo" /> that holds the serialized object data about the exception being thrown.</param>
+        /// <param name="context">The <see cref="T:System.Runtime.Serialization.StreamingContext" /> that contains contextual information about the source or destination.</param>
+        protected DeviceDisconnectedException(SerializationInfo info, StreamingContext context): base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Runtime.Serialization;
+using Fenlario.NET.Sdk.Core;
+
+namespace Fenlario.NET.Sdk.GNP
+{
+    [Serializable]
+    internal class InvalidPayloadException : DeviceException
+    {
+        /// <summary>
+        /// Null message still yields the "Invalid GNP payload." prefix.
+        /// </summary>
+        public InvalidPayloadException() : this(null)
+        {
+        }
+
+        public InvalidPayloadException(string message) : this($"Invalid GNP payload. {message}", null)
+        {
+        }
+
+        public InvalidPayloadException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        protected InvalidPayloadException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
+}
