@@ -81,14 +81,6 @@ public sealed class LicenseTests : IDisposable
             manager.GetLicenseInfo(new LicenseValidationResult(true, LicenseFailureReason.None, "ok", claims)));
     }
 
-    [Fact]
-    public void SignedBytesAreTheFieldsJoinedByNewlines()
-    {
-        var bytes = LicenseManager.GetSignedBytes(License(signature: "ignored"));
-
-        Assert.Equal("AudioBridge\nMusterfirma GmbH\n2099-12-31\n5\n2026-01-15T00:00:00Z\nAudioBridge Lizenzstelle", System.Text.Encoding.UTF8.GetString(bytes));
-    }
-
     private LicenseValidationResult Load(LicenseFile license) => LicenseService.LoadLicense(Write(license));
 
     private string Write(LicenseFile license)

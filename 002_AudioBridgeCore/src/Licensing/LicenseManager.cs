@@ -92,7 +92,7 @@ public sealed class LicenseManager
     /// exactly as written in the file, joined by "\n" with none at the end; the signature is the
     /// base64 of the 64-byte r||s value.
     /// </summary>
-    public static byte[] GetSignedBytes(LicenseFile license)
+    private static byte[] GetSignedBytes(LicenseFile license)
     {
         var payload = string.Join('\n',
             license.Product,
