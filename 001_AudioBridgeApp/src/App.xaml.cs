@@ -64,7 +64,6 @@ public partial class App : Application
         _tray?.Dispose();
         // Stops the bridge and disposes the logger it was given.
         _controller?.Dispose();
-        _logger?.Dispose();
         _instanceMutex?.ReleaseMutex();
         _instanceMutex?.Dispose();
         base.OnExit(e);

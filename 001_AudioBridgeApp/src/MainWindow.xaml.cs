@@ -90,9 +90,8 @@ internal sealed partial class MainWindow : Window
     public void StopBridge()
     {
         _controller.Stop();
-        _runningPrimaryId = null;
-        _runningSecondaryId = null;
         PersistAudioSettings();
+        // Clears the running pair too, since the controller now reports stopped.
         ShowRunState();
     }
 
