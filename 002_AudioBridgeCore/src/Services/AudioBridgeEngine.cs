@@ -13,6 +13,11 @@ public sealed class AudioBridgeEngine : IDisposable
     private static readonly PropertyKey ContainerIdKey = new(new Guid("B3F8FA53-0004-438E-9003-51A46E139BFC"), 3);
     private static readonly PropertyKey InstanceIdKey = new(new Guid("78C34FC8-104A-4ACA-9EA4-524D52996E57"), 256);
     private const int PlaybackLatencyMs = 60;
+    // Longer than the 250 ms buffer plus the playback latency, so the last audio one path passed
+    // has left the other device before that device's loopback is passed on again.
+    private const int EchoHoldMs = 400;
+    // About -60 dBFS: quieter audio does not count as audible for the two-way gate.
+    private const double EchoGatePeak = 0.001;
     private readonly FileLogger _logger;
 
     private WasapiLoopbackCapture? _loopback;
@@ -45,6 +50,8 @@ public sealed class AudioBridgeEngine : IDisposable
     private WasapiOut? _reversePlayback;
     private VolumeSampleProvider? _reverseVolumeProvider;
     private WaveFormat? _reverseTargetFormat;
+    private long _forwardAudibleUntilMs;
+    private long _reverseAudibleUntilMs;
 
     // --- Additional source additions ---
     private sealed class AdditionalSourceChain
@@ -167,7 +174,10 @@ public sealed class AudioBridgeEngine : IDisposable
             };
 
             _playback = new WasapiOut(secondaryDevice, AudioClientShareMode.Shared, true, PlaybackLatencyMs);
-            _playback.Init(_secondaryVolumeProvider.ToWaveProvider());
+            // The meter marks when the forward path plays audio, for the two-way gate.
+            var forwardMeter = new MeteringSampleProvider(_secondaryVolumeProvider, _secondaryVolumeProvider.WaveFormat.SampleRate / 100);
+            forwardMeter.StreamVolume += OnForwardStreamVolume;
+            _playback.Init(forwardMeter.ToWaveProvider());
             _playback.PlaybackStopped += PlaybackOnPlaybackStopped;
 
             // Build reverse pipeline if bidirectional
@@ -531,7 +541,28 @@ public sealed class AudioBridgeEngine : IDisposable
 
     private void OnLoopbackDataAvailable(object? sender, WaveInEventArgs args)
     {
+        // In two-way mode this loopback also records the reverse playback; see OnForwardStreamVolume.
+        if (Environment.TickCount64 < Volatile.Read(ref _reverseAudibleUntilMs))
+        {
+            return;
+        }
+
         _loopbackBuffer?.AddSamples(args.Buffer, 0, args.BytesRecorded);
+    }
+
+    /// <summary>
+    /// A loopback records everything its device plays, so in two-way mode each path would also
+    /// capture the other path's playback and send it round again without end. Each path marks
+    /// when it passes audio on, and a loopback is dropped while the path playing on its device
+    /// was audible within EchoHoldMs: only one direction carries audio at a time. In one-way mode
+    /// the reverse path never marks itself and the forward loopback always passes.
+    /// </summary>
+    private void OnForwardStreamVolume(object? sender, StreamVolumeEventArgs args)
+    {
+        if (args.MaxSampleValues.Max() > EchoGatePeak)
+        {
+            Volatile.Write(ref _forwardAudibleUntilMs, Environment.TickCount64 + EchoHoldMs);
+        }
     }
 
     private void OnMicDataAvailable(object? sender, WaveInEventArgs args)
@@ -672,6 +703,7 @@ public sealed class AudioBridgeEngine : IDisposable
     /// Build a reverse pipeline: secondary loopback -> primary playback.
     /// This lets audio played on the secondary device be heard on the primary
     /// device while keeping the original one-way bridge semantics intact.
+    /// OnForwardStreamVolume describes the gate that keeps the two paths from feeding each other.
     /// </summary>
     private void BuildReversePipeline(MMDevice primaryDevice, MMDevice secondaryDevice, int volumePercent)
     {
@@ -704,6 +736,18 @@ public sealed class AudioBridgeEngine : IDisposable
 
     private void OnReverseLoopbackDataAvailable(object? sender, WaveInEventArgs args)
     {
+        // This loopback also records the forward playback; see OnForwardStreamVolume.
+        var now = Environment.TickCount64;
+        if (now < Volatile.Read(ref _forwardAudibleUntilMs))
+        {
+            return;
+        }
+
+        if (MeasurePeak(args.Buffer, args.BytesRecorded, _reverseLoopbackBuffer?.WaveFormat) > EchoGatePeak)
+        {
+            Volatile.Write(ref _reverseAudibleUntilMs, now + EchoHoldMs);
+        }
+
         _reverseLoopbackBuffer?.AddSamples(args.Buffer, 0, args.BytesRecorded);
     }
 
