@@ -585,7 +585,9 @@ public sealed class AudioBridgeEngine : IDisposable
             throw new InvalidOperationException("Loopback buffer is not initialized. Ensure Start() completed successfully before building the mixer.");
         }
 
-        var secondaryMixFormat = secondaryDevice.AudioClient.MixFormat;
+        // Each AudioClient read activates a new client, which must be disposed.
+        using var secondaryAudioClient = secondaryDevice.AudioClient;
+        var secondaryMixFormat = secondaryAudioClient.MixFormat;
         // The mixer works in IEEE float at the secondary device's rate and channel count. Every
         // input is converted to this format.
         _targetFormat = WaveFormat.CreateIeeeFloatWaveFormat(secondaryMixFormat.SampleRate, secondaryMixFormat.Channels);
@@ -718,7 +720,8 @@ public sealed class AudioBridgeEngine : IDisposable
         };
         _reverseLoopback.DataAvailable += OnReverseLoopbackDataAvailable;
 
-        var primaryMixFormat = primaryDevice.AudioClient.MixFormat;
+        using var primaryAudioClient = primaryDevice.AudioClient;
+        var primaryMixFormat = primaryAudioClient.MixFormat;
         // The reverse path targets the primary device's mix format, not the secondary's, because
         // its output plays on the primary device.
         _reverseTargetFormat = WaveFormat.CreateIeeeFloatWaveFormat(primaryMixFormat.SampleRate, primaryMixFormat.Channels);

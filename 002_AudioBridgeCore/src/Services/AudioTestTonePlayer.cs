@@ -20,7 +20,9 @@ public static class AudioTestTonePlayer
 
         try
         {
-            var mixFormat = device.AudioClient.MixFormat;
+            // Each AudioClient read activates a new client, which must be disposed.
+            using var audioClient = device.AudioClient;
+            var mixFormat = audioClient.MixFormat;
             // Samples are generated as IEEE float at the device's own mix rate and channel count,
             // so shared mode needs no format conversion.
             var waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(mixFormat.SampleRate, mixFormat.Channels);

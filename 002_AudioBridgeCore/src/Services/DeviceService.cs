@@ -79,8 +79,8 @@ public sealed partial class DeviceService : IDisposable
     /// </summary>
     public IReadOnlyList<AudioDeviceInfo> GetRenderDevices(bool includeDisconnected = false)
     {
-        // Called outside the try because ObjectDisposedException is not a device access exception
-        // and must reach the caller.
+        // Called outside the try because ObjectDisposedException is an InvalidOperationException,
+        // which the device access filter would turn into an empty list, and it must reach the caller.
         ThrowIfDisposed();
 
         try
@@ -123,12 +123,11 @@ public sealed partial class DeviceService : IDisposable
 
     public IReadOnlyList<AudioDeviceInfo> GetCaptureDevices()
     {
+        // Outside the try for the same reason as in GetRenderDevices.
+        ThrowIfDisposed();
+
         try
         {
-            // Unlike the render path this check sits inside the try, but the filter still lets
-            // ObjectDisposedException escape.
-            ThrowIfDisposed();
-
             using var enumerator = new MMDeviceEnumerator();
             // Disconnected capture endpoints are never listed; only active ones are enumerated.
             var collection = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
