@@ -21,6 +21,7 @@ namespace Fenlario.NET.Sdk.Core
     {
         private readonly Subject<Unit> disconnectSubject = new Subject<Unit>();
         private readonly ConcurrentDictionary<IConnectionId, IConnection> connections = new ConcurrentDictionary<IConnectionId, IConnection>();
+        private readonly IDisposable sourceConnection;
         private bool disposed;
 
         public Device(
@@ -77,15 +78,16 @@ namespace Fenlario.NET.Sdk.Core
                 .ShareReplayHot();
 
             // Fires once, when a removal leaves the set empty. It then ends the source through
-            // disconnectSubject.
+            // disconnectSubject, unless Dispose has already ended it and disposed that subject.
             OnDisconnect = ConnectionRemoved.Where(_ => connections.IsEmpty).Take(1).Noop().Do(_ =>
             {
-                disconnectSubject.OnNext(Unit.Default);
+                if (!disposed)
+                    disconnectSubject.OnNext(Unit.Default);
             }).ShareReplayHot();
 
             // Connected last so every derived stream subscribes before the first connection is
             // published.
-            sourceSubject.Connect();
+            sourceConnection = sourceSubject.Connect();
         }
 
         public void Dispose()
@@ -94,6 +96,8 @@ namespace Fenlario.NET.Sdk.Core
                 return;
 
             disposed = true;
+            // Completing disconnectSubject does not end TakeUntil, so the source is released here.
+            sourceConnection.Dispose();
             disconnectSubject.OnCompleted();
             disconnectSubject.Dispose();
         }

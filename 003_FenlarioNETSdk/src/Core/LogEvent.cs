@@ -35,8 +35,8 @@ namespace Fenlario.NET.Sdk.Core
 
         public override string ToString()
         {
-            // Level is uppercased, e.g. "ERROR - msg - Layer: NetLib".
-            return $"{Level.ToString().ToUpper(System.Globalization.CultureInfo.CurrentCulture)} - {Message} - Layer: {Layer}";
+            // Level is uppercased in any culture the same way, e.g. "ERROR - msg - Layer: NetLib".
+            return $"{Level.ToString().ToUpperInvariant()} - {Message} - Layer: {Layer}";
         }
     }
 }

@@ -12,9 +12,11 @@ namespace Fenlario.NET.Sdk.Comm.Hid
     public sealed class Usage : IEquatable<Usage>
     {
         /// <summary>
-        /// The lookup table for Get, filled from the nested tables when the class is first used.
+        /// The lookup table for Get, filled from the nested tables on the first Get. Filling it when
+        /// the class is first used fails when a nested table is touched first: creating its first
+        /// usage runs this class's static constructor while that table's own All is still null.
         /// </summary>
-        static readonly Usage[] All;
+        static readonly Lazy<Usage[]> All;
         public Usage(UsagePage usagePage,
                      int id,
                      string name)
@@ -43,7 +45,7 @@ namespace Fenlario.NET.Sdk.Comm.Hid
         public static Usage Get(int usagePageId,
                                 int usageId)
         {
-            var result = All.FirstOrDefault(usage => usage.UsagePage.Id == usagePageId
+            var result = All.Value.FirstOrDefault(usage => usage.UsagePage.Id == usagePageId
                                                   && usage.Id == usageId);
             return result ?? new Usage(UsagePage.Get(usagePageId),
                                        usageId);
@@ -97,17 +99,20 @@ namespace Fenlario.NET.Sdk.Comm.Hid
         /// </summary>
         static Usage()
         {
-            var all = new List<Usage>();
-            all.AddRange(Button.All);
-            all.AddRange(Consumer.All);
-            all.AddRange(GnConsumer.All);
-            all.AddRange(GnProtocol.All);
-            all.AddRange(Led.All);
-            all.AddRange(GnLed.All);
-            all.AddRange(Telephony.All);
-            all.AddRange(GnTelephony.All);
+            All = new Lazy<Usage[]>(() =>
+            {
+                var all = new List<Usage>();
+                all.AddRange(Button.All);
+                all.AddRange(Consumer.All);
+                all.AddRange(GnConsumer.All);
+                all.AddRange(GnProtocol.All);
+                all.AddRange(Led.All);
+                all.AddRange(GnLed.All);
+                all.AddRange(Telephony.All);
+                all.AddRange(GnTelephony.All);
 
-            All = all.ToArray();
+                return all.ToArray();
+            });
         }
 
         /// <summary>

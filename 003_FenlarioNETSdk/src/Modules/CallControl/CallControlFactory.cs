@@ -37,15 +37,16 @@ namespace Fenlario.NET.Sdk.Modules.CallControl
         public async Task<ICallControl> CreateCallControl(IDevice device)
         {
             logger.Write($"Creating ICallControl for {device.Name}", LogLevel.Info, StackLayer.NetLib);
-            // This check also guarantees FindBestCallControlConnection returns a connection below,
-            // but the device's connections can change between the two searches.
+            // The device's connections can change between this check and the search below, so
+            // that search can still find none.
             if (!SupportsCallControl(device))
             {
                 throw new FeatureNotSupportedException($"Device {device.Name} does not support call control");
             }
 
             var isFenlarioDirectInstalled = await fenlarioDirectDetector.IsFenlarioDirectInstalled();
-            var connectionToUse = callControlConnectionSearcher.FindBestCallControlConnection(device);
+            var connectionToUse = callControlConnectionSearcher.FindBestCallControlConnection(device)
+                ?? throw new FeatureNotSupportedException($"Device {device.Name} does not support call control");
             var channelCallLock = new ConnectionCallLock(transport);
             var deviceCallLock = new DeviceCallLock(channelCallLock, device, connectionToUse, logger);
 

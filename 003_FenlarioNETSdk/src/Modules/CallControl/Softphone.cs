@@ -51,9 +51,7 @@ namespace Fenlario.NET.Sdk.Modules.CallControl
             // identity across runs.
             var seed = config.PartnerKey + config.AppId;
             var appGuid = GuidUtility.Create(GuidUtility.IsoOidNamespace, seed);
-            // An empty AppName is kept as is, not replaced by AppId, though the warning below is
-            // still written.
-            var appName = config.AppName ?? config.AppId;
+            var appName = string.IsNullOrEmpty(config.AppName) ? config.AppId : config.AppName;
             if (string.IsNullOrEmpty(config.AppName))
             {
                 logger.Write("AppName missing in Config. Falling back to use AppId as AppName.", LogLevel.Warning);

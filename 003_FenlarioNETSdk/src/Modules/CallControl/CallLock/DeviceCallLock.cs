@@ -125,6 +125,12 @@ internal class DeviceCallLock : IDeviceCallLock
             try
             {
                 var transportId = await TakeSingleCallLock(newConnection);
+                // The device lock may have been released while this ran; the new lock goes too.
+                if (!lockHeldSubj.Value)
+                {
+                    await connectionCallLock.ReleaseCallLock(transportId);
+                    return;
+                }
                 currentLocks.TryAdd(transportId, true);
                 return; // Success
             }

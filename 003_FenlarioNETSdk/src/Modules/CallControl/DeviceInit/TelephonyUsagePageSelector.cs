@@ -68,10 +68,13 @@ namespace Fenlario.NET.Sdk.Modules.CallControl.DeviceInit
 
             try
             {
-                // If no available softphone has the desired state, FirstOrDefault yields the enum
-                // default value, and that value is still written.
+                // If no available softphone has the desired state, nothing is written.
                 var softphone = await FindAvailableSoftphoneWithDesiredState(gnpChannel, desiredState);
-                await gnpChannel.Write(SoftphoneCommand.PreferredSoftphone(), new PreferredSoftphone(softphone));
+                if (softphone == null)
+                {
+                    return false;
+                }
+                await gnpChannel.Write(SoftphoneCommand.PreferredSoftphone(), new PreferredSoftphone(softphone.Value));
 
                 return true;
             }
@@ -81,7 +84,7 @@ namespace Fenlario.NET.Sdk.Modules.CallControl.DeviceInit
             }
         }
 
-        static async Task<DevicePreferredSoftphone> FindAvailableSoftphoneWithDesiredState(
+        static async Task<DevicePreferredSoftphone?> FindAvailableSoftphoneWithDesiredState(
             IDefaultGnpChannel gnpChannel, 
             HidWorkingState desiredState)
         {
@@ -89,7 +92,8 @@ namespace Fenlario.NET.Sdk.Modules.CallControl.DeviceInit
                 .Deserialize(SoftphoneCollection.Parse);
 
             return softphones
-                .FirstOrDefault(x => HidStateBySoftphone[x] == desiredState);
+                .Cast<DevicePreferredSoftphone?>()
+                .FirstOrDefault(x => HidStateBySoftphone[x.Value] == desiredState);
         }
     }
 }

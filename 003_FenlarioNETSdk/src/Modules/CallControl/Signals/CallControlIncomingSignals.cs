@@ -58,9 +58,10 @@ namespace Fenlario.NET.Sdk.Modules.CallControl.Signals
                 .Where(report =>validWhenInFocus.Contains(report.Item1.Usage) && !lockHeld.Value);
 
             // While the lock is held, every telephony signal passes regardless of focus, so
-            // unlocking can always be driven by the device.
+            // unlocking can always be driven by the device. Signals outside the checked subset
+            // always pass.
             var ccUnlockOnly = cc
-                .Where(report => lockHeld.Value);
+                .Where(report => lockHeld.Value || !validWhenInFocus.Contains(report.Item1.Usage));
 
             // Any nonzero data byte counts as true.
             var signals =ccInFocus.Merge(ccUnlockOnly)

@@ -74,7 +74,10 @@ namespace Fenlario.NET.Sdk.Modules.EasyCallControl.Commands
         public async Task ForceReleaseCallLock()
         {
             if (hasLock)
+            {
                 await callControl.ReleaseCallLock();
+                hasLock = false;
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
+using Fenlario.NET.Sdk.Core;
 using Fenlario.NET.Sdk.ToolsAndHelpers;
 
 namespace Fenlario.NET.Sdk.Modules.EasyCallControl.Commands
@@ -35,15 +36,15 @@ namespace Fenlario.NET.Sdk.Modules.EasyCallControl.Commands
                 }
                 catch (Exception exception)
                 {
-                    // Only FenlarioException faults the caller's task. Any other exception is
-                    // rethrown into the Rx pipeline, which ends the queue and leaves later tasks
-                    // never completing.
+                    // Every failure faults the caller's task and stays out of the Rx pipeline, which
+                    // it would end, leaving later tasks never completing. Callers see only SDK
+                    // exceptions, so any other one is wrapped.
                     if (exception is FenlarioException)
                     {
                         taskCompletion.TrySetException(exception);
                         return;
                     }
-                    throw;
+                    taskCompletion.TrySetException(new UnexpectedException(exception.Message, exception));
                 }
             }
         }

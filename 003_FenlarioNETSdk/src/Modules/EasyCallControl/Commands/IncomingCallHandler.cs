@@ -67,12 +67,11 @@ namespace Fenlario.NET.Sdk.Modules.EasyCallControl.Commands
                 () => { promise.TrySetResult(false); });
             });
 
-            // Only a fault already visible when the push returns is passed on here; a later
-            // failure inside the queued work does not reach this promise.
-            if (handle.IsFaulted)
-            {
-                promise.SetException(handle.Exception.InnerException);
-            }
+            // A fault of the queued work, whether already visible when the push returns or later,
+            // fails the promise, so the caller never waits on a ring that was not started.
+            handle.ContinueWith(
+                faulted => promise.TrySetException(faulted.Exception.InnerException),
+                TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
 
             return promise.Task;
         }
