@@ -31,7 +31,7 @@ public class PropertyValueTranslator : IPropertyValueTranslator
             JsonObject jsonObject => CreateObjectValue(jsonObject, schema),
             JsonArray  jsonArray  => CreateArrayValue(jsonArray, schema),
             JsonValue  jsonValue  => CreatePrimitiveValue(jsonValue, schema),
-            _                     => throw new PropertyValueException($"Unknown JSON node type: {jsonNode.GetType().Name}")
+            _                     => throw new PropertyValueException($"Unknown JSON node type: {jsonNode?.GetType().Name ?? "null"}")
         };
 
         return mapped;

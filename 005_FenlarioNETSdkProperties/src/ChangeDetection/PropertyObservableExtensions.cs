@@ -6,13 +6,13 @@ namespace Fenlario.NET.Sdk.Properties.ChangeDetection;
 internal static class PropertyObservableExtensions
 {
     /// <summary>
-    /// Each indicator triggers an asynchronous Get. SelectMany can deliver results out of order
-    /// when reads overlap.
+    /// Each indicator triggers an asynchronous Get. Concat runs the reads one after another, so
+    /// results arrive in indicator order and an older read never ends up as the current value.
     /// </summary>
     public static IObservable<PropertyUpdate> SelectActualChanges<T>(this IObservable<T> changeIndicator,
         IProperty property)
     {
-        return changeIndicator.SelectMany(_ => property.Get()).SelectDistinctUpdates(property);
+        return changeIndicator.Select(_ => Observable.FromAsync(() => property.Get())).Concat().SelectDistinctUpdates(property);
     }
 
     public static IObservable<PropertyUpdate> SelectDistinctUpdates(this IObservable<PropertyValue> propertyUpdate,

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -51,7 +52,8 @@ internal class EqualityComparer
         return valueKind switch
         {
             JsonValueKind.String => a.GetValue<string>() == b!.GetValue<string>(),
-            JsonValueKind.Number => a.GetValue<object>().ToString() == b!.GetValue<object>().ToString(),
+            // Numbers compare by value, read from their invariant JSON text, so 1, 1.0 and 1e0 match.
+            JsonValueKind.Number => double.Parse(a.ToJsonString(), CultureInfo.InvariantCulture) == double.Parse(b!.ToJsonString(), CultureInfo.InvariantCulture),
             JsonValueKind.True or JsonValueKind.False => a.GetValue<bool>() == b!.GetValue<bool>(),
             _ => throw new PropertyDeclarationException("The equality operation is not supported for this data type")
         };
