@@ -124,7 +124,7 @@ internal sealed class CommandServer : IDisposable
         var readTask = reader.ReadLineAsync();
         // Read timeout of 1000 ms; on timeout the pending read is abandoned and the client is
         // disposed with it.
-        if (ReferenceEquals(Task.WhenAny(readTask, Task.Delay(TimeSpan.FromMilliseconds(1000))).GetAwaiter().GetResult(), readTask) is false)
+        if (Task.WhenAny(readTask, Task.Delay(TimeSpan.FromMilliseconds(1000))).GetAwaiter().GetResult() != readTask)
         {
             throw new TimeoutException("Named pipe response timed out.");
         }

@@ -55,7 +55,6 @@ internal static class DeviceDisplayNameHelper
         // Use the last hexadecimal token to avoid generic {0.0.0.00000000} and currency-sign noise.
         var tokenMatch = HexChunkRegex
             .Matches(rawId)
-            .Cast<Match>()
             .LastOrDefault()
             ?.Value;
 

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows;
+using AudioBridge.App.Utilities;
 using AudioBridge.Core.Services;
 using Forms = System.Windows.Forms;
 using Threading = System.Windows.Threading;
@@ -32,8 +33,8 @@ internal sealed class TrayService : IDisposable
 
         // Falls back to "AudioBridge" when there is no current application or the resource is
         // missing or not a string.
-        var title = System.Windows.Application.Current?.TryFindResource(AppNameResourceKey) as string ?? "AudioBridge";
-        _appIcon = AudioBridge.App.Utilities.AppIconHelper.GetApplicationIcon();
+        var title = Application.Current?.TryFindResource(AppNameResourceKey) as string ?? "AudioBridge";
+        _appIcon = AppIconHelper.GetApplicationIcon();
 
         _notifyIcon = new Forms.NotifyIcon
         {
@@ -117,7 +118,7 @@ internal sealed class TrayService : IDisposable
             QueueWindowAction(() =>
             {
                 _logger.Log("Exit via tray");
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             });
         });
 
@@ -156,7 +157,7 @@ internal sealed class TrayService : IDisposable
                 _autostart.Enable();
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.UnauthorizedAccessException or System.Security.SecurityException or System.IO.IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException or System.Security.SecurityException or System.IO.IOException)
         {
             _logger.Log("Autostart toggle failed: " + ex.Message);
         }
