@@ -3,7 +3,6 @@ using System.Windows;
 using AudioBridge.App.Utilities;
 using AudioBridge.Core.Services;
 using Forms = System.Windows.Forms;
-using Threading = System.Windows.Threading;
 
 namespace AudioBridge.App.Services;
 
