@@ -129,7 +129,7 @@ public sealed class FileLogger : IDisposable
             return;
         }
 
-    lock (_gate)
+        lock (_gate)
         {
             // Written to the main directory first, then the per-user fallback if that fails.
             if (!TryWriteLastError(_logDirectory, content))
