@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using AudioBridge.Core.Models;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
@@ -36,7 +35,6 @@ public sealed class AudioBridgeEngine : IDisposable
     private int _isStartingPipeline;
     private Exception? _startFailure;
 
-    // --- Secondary source additions ---
     private MMDevice? _secondaryDevice;          // Track for proper disposal
     private MMDevice? _micDevice;                // Track mic device separately
     private long _micPeakSinceLastLog;
@@ -44,7 +42,6 @@ public sealed class AudioBridgeEngine : IDisposable
     private int _micBytesSinceLastLog;
     private DateTimeOffset _lastMicActivityLogUtc = DateTimeOffset.MinValue;
 
-    // --- Bidirectional additions ---
     private WasapiLoopbackCapture? _reverseLoopback;
     private BufferedWaveProvider? _reverseLoopbackBuffer;
     private WasapiOut? _reversePlayback;
@@ -53,7 +50,6 @@ public sealed class AudioBridgeEngine : IDisposable
     private long _forwardAudibleUntilMs;
     private long _reverseAudibleUntilMs;
 
-    // --- Additional source additions ---
     private sealed class AdditionalSourceChain
     {
         public AdditionalSourceChain(
@@ -148,7 +144,7 @@ public sealed class AudioBridgeEngine : IDisposable
             var sources = additionalSources ?? Array.Empty<AdditionalSource>();
             // Additional devices are tracked before validation, so Stop disposes them even when
             // validation throws. The engine takes ownership of these devices from this point.
-            _additionalDevices.AddRange(sources.Select(source => source.Device));  // Track for disposal
+            _additionalDevices.AddRange(sources.Select(source => source.Device));
             var additionalEndpointIds = sources.Select(source => source.Device.ID).ToList();
             ValidateAdditionalSourceEndpoints(primaryDevice.ID, secondaryDevice.ID, additionalEndpointIds);
             Mode = mode;
@@ -1149,10 +1145,10 @@ public sealed class AudioBridgeEngine : IDisposable
         _lastMicActivityLogUtc = now;
         var callbacks = Interlocked.Exchange(ref _micCallbacksSinceLastLog, 0);
         var bytes = Interlocked.Exchange(ref _micBytesSinceLastLog, 0);
-        var peakLog = Interlocked.Exchange(ref _micPeakSinceLastLog, 0);
+        var peakThousandths = Interlocked.Exchange(ref _micPeakSinceLastLog, 0);
         // The peak is kept as thousandths in a long so it can be updated atomically. For example,
         // a stored 734 logs as 0.734.
-        var peak = peakLog / 1000d;
+        var peak = peakThousandths / 1000d;
 
         _logger.Log($"Mic activity: callbacks={callbacks}, bytes={bytes}, peak={peak:0.000}, state={_micCapture?.CaptureState}, format={_micCapture?.WaveFormat}");
     }
@@ -1161,17 +1157,17 @@ public sealed class AudioBridgeEngine : IDisposable
     {
         // This is a lock-free max: the loop retries until either the stored value is already at
         // least as large or this thread's larger value is written.
-        var peakLog = (long)Math.Round(peak * 1000, MidpointRounding.AwayFromZero);
+        var peakThousandths = (long)Math.Round(peak * 1000, MidpointRounding.AwayFromZero);
         long currentPeak;
         do
         {
             currentPeak = Interlocked.Read(ref _micPeakSinceLastLog);
-            if (peakLog <= currentPeak)
+            if (peakThousandths <= currentPeak)
             {
                 return;
             }
         }
-        while (Interlocked.CompareExchange(ref _micPeakSinceLastLog, peakLog, currentPeak) != currentPeak);
+        while (Interlocked.CompareExchange(ref _micPeakSinceLastLog, peakThousandths, currentPeak) != currentPeak);
     }
 
     private static double MeasurePeak(byte[] buffer, int bytesRecorded, WaveFormat? format)
