@@ -31,13 +31,13 @@ namespace Fenlario.NET.Sdk.Core
 
             // The ?? chain stops at the first failing check, so only the earliest problem is
             // reported: partner key, then app id, then app name.
-            string partnerKeyId =
+            string validationError =
                 GetPartnerKeyValidationError(config.PartnerKey) ??
                 GetAppIdValidationError(config.AppId) ??
                 GetAppNameValidationError(config.AppName);
 
-            if (partnerKeyId != null)
-                m_logger.Write(partnerKeyId, LogLevel.Warning);
+            if (validationError != null)
+                m_logger.Write(validationError, LogLevel.Warning);
         }
 
         private static string GetPartnerKeyValidationError(string partnerKey)

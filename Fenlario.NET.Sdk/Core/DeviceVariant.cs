@@ -26,12 +26,12 @@ namespace Fenlario.NET.Sdk.Core
             {
                 // Two-digit hex per byte, e.g. type 3 and id 10 give "03-0A", plus "-xx" when a
                 // variant is present.
-                var r = $"{(byte)Type:X02}-{(byte)Id:X02}";
+                var hexForm = $"{(byte)Type:X02}-{Id:X02}";
                 if (ConfigurationVariant != null)
                 {
-                    r += "-" + $"{(byte)ConfigurationVariant:X02}";
+                    hexForm += "-" + $"{(byte)ConfigurationVariant:X02}";
                 }
-                return r;
+                return hexForm;
             }
         }
 

@@ -17,14 +17,14 @@ namespace Fenlario.NET.Sdk.GNP
         /// </summary>
         internal static readonly NoReplyRetryStrategy Default = new(3, TimeSpan.FromMilliseconds(500), Array.Empty<Func<Exception, bool>>());
 
-        private readonly int _cRetries;
-        private readonly TimeSpan _cTimeout;
+        private readonly int _maxRetryAttempts;
+        private readonly TimeSpan _initialTimeout;
         private readonly IReadOnlyCollection<Func<Exception, bool>> _retryAfter;
 
         public NoReplyRetryStrategy(int maxRetryAttempts, TimeSpan initialTimeout, IReadOnlyCollection<Func<Exception, bool>> additions)
         {
-            _cRetries = maxRetryAttempts;
-            _cTimeout = initialTimeout;
+            _maxRetryAttempts = maxRetryAttempts;
+            _initialTimeout = initialTimeout;
 
             _retryAfter = additions;
         }
@@ -59,19 +59,18 @@ namespace Fenlario.NET.Sdk.GNP
             {
                 try
                 {
-                    var value = await task.Invoke();
-                    return value;
+                    return await task();
                 }
                 catch (Exception ex)
                 {
                     retries++;
                     // Non-retryable exceptions are rethrown at once; otherwise the original
                     // exception is rethrown after the last retry.
-                    if (!RetryAfter(ex) || retries > _cRetries)
+                    if (!RetryAfter(ex) || retries > _maxRetryAttempts)
                     {
                         throw;
                     }
-                    await Task.Delay(TimeSpan.FromMilliseconds(retries * retries * _cTimeout.TotalMilliseconds));
+                    await Task.Delay(TimeSpan.FromMilliseconds(retries * retries * _initialTimeout.TotalMilliseconds));
                 }
             }
         }
@@ -91,11 +90,11 @@ namespace Fenlario.NET.Sdk.GNP
                         return Observable.Throw<long>(ex);
                     }
 
-                    var tmp = counter + 1;
+                    var attempt = counter + 1;
 
-                    return tmp > _cRetries
+                    return attempt > _maxRetryAttempts
                         ? Observable.Throw<long>(ex)
-                        : Observable.Timer(TimeSpan.FromMilliseconds(tmp * tmp * _cTimeout.TotalMilliseconds));
+                        : Observable.Timer(TimeSpan.FromMilliseconds(attempt * attempt * _initialTimeout.TotalMilliseconds));
                 });
             };
         }

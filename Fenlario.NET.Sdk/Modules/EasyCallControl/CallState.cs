@@ -21,7 +21,7 @@ internal sealed record InternalState
     /// Each entry pairs a signal type with a value. A signal is dropped only when both match, until
     /// ClearIgnoredSignals empties the list.
     /// </summary>
-    public (SignalType types, bool value)[] IgnoreSignals { get; init; }
+    public (SignalType type, bool value)[] IgnoreSignals { get; init; }
     public int SwapToggle { get; init; }
 
     public InternalState()
@@ -53,19 +53,19 @@ internal sealed class CallState : ICallState, IDisposable
     {
         InternalState = internalState.AsObservable();
         // Every derived stream completes once UnsubscribeState fires onUnsubscribe.
-        var un = InternalState.TakeUntil(onUnsubscribe);
+        var untilUnsubscribed = InternalState.TakeUntil(onUnsubscribe);
 
-        OngoingCalls = un.Select(s => s.OngoingCalls).DistinctUntilChanged();
-        CallActive = un.Select(s => s.OngoingCalls != 0).DistinctUntilChanged();
-        MuteState = un.Select(s => s.MuteState).DistinctUntilChanged();
+        OngoingCalls = untilUnsubscribed.Select(s => s.OngoingCalls).DistinctUntilChanged();
+        CallActive = untilUnsubscribed.Select(s => s.OngoingCalls != 0).DistinctUntilChanged();
+        MuteState = untilUnsubscribed.Select(s => s.MuteState).DistinctUntilChanged();
         // Ringing covers both awaiting and resolving a response, so it stays true until the
         // incoming call is settled.
-        RingState = un.Select(s => s.IncomingCall is IncomingCallState.AwaitingResponse or IncomingCallState.ResolvingResponse).DistinctUntilChanged();
-        HoldState = un.Select(s => s.HoldState).DistinctUntilChanged();
+        RingState = untilUnsubscribed.Select(s => s.IncomingCall is IncomingCallState.AwaitingResponse or IncomingCallState.ResolvingResponse).DistinctUntilChanged();
+        HoldState = untilUnsubscribed.Select(s => s.HoldState).DistinctUntilChanged();
 
         // Only a change of SwapToggle matters, not its value. Skip(1) drops the value replayed on
         // subscribe, so only later changes count as swaps.
-        SwapEvents = un
+        SwapEvents = untilUnsubscribed
             .Select(s => s.SwapToggle)
             .DistinctUntilChanged()
             .Noop()
@@ -114,7 +114,7 @@ internal sealed class CallState : ICallState, IDisposable
 
     public bool ShouldIgnore(ICallControlSignal signal)
         => alwaysIgnoredSignals.Contains(signal.Type)
-        || CurrentState.IgnoreSignals.Any(ignoredSignal => ignoredSignal.types == signal.Type && ignoredSignal.value == signal.Value);
+        || CurrentState.IgnoreSignals.Any(ignoredSignal => ignoredSignal.type == signal.Type && ignoredSignal.value == signal.Value);
 
     /// <summary>
     /// Drops every value of these types for the object's lifetime. ClearIgnoredSignals leaves this

@@ -27,23 +27,23 @@ public class EasyCallControlFactory : IEasyCallControlFactory
 
         // One CallState per control, passed to both the controller and the control so both read
         // the same snapshot.
-        var updateState = new CallState();
+        var callState = new CallState();
         // Each Share() call makes its own multicast, so the controller and the control each hold a
         // separate subscription to the device signals.
-        var controller = new CallStateController(callControl, callControl.DeviceSignals.Share(), updateState, logger);
+        var controller = new CallStateController(callControl, callControl.DeviceSignals.Share(), callState, logger);
         var singleCallControl = new SingleCallControl(
             callControl.Connection,
             callControl.OnDisconnect,
             callControl.DeviceSignals.Share(),
             controller,
-            updateState,
+            callState,
             logger);
 
         if (initialState != null)
         {
-            // A CallActive of true becomes one call. false or null becomes none. Hold is not part
-            // of the single-call initial state.
-            await singleCallControl.SetInitialState((uint)(initialState.CallActive is true ? 1 : 0), initialState.IsMuted);
+            // A CallActive of true becomes one call, false none. Hold is not part of the
+            // single-call initial state.
+            await singleCallControl.SetInitialState(initialState.CallActive ? 1u : 0u, initialState.IsMuted);
         }
 
         // Any initial state has already been applied when the control is returned.
@@ -54,14 +54,14 @@ public class EasyCallControlFactory : IEasyCallControlFactory
     {
         var callControl = await callControlFactory.CreateCallControl(device);
 
-        var updateState = new CallState();
-        var controller = new CallStateController(callControl, callControl.DeviceSignals.Share(), updateState, logger);
+        var callState = new CallState();
+        var controller = new CallStateController(callControl, callControl.DeviceSignals.Share(), callState, logger);
         var multiCallControl = new MultiCallControl(
             callControl.Connection,
             callControl.OnDisconnect,
             callControl.DeviceSignals.Share(),
             controller,
-            updateState,
+            callState,
             logger);
 
         if (initialState != null)

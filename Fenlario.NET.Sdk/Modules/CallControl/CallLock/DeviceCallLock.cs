@@ -181,9 +181,9 @@ internal class DeviceCallLock : IDeviceCallLock
         lockReleaseEvent.OnNext(Unit.Default);
         // Iterates over a copy because ReleaseSingleCallLock removes entries from currentLocks.
         var currentLocksCopy =  currentLocks.Select(i => i.Key).ToList();
-        foreach (var l in currentLocksCopy)
+        foreach (var transportId in currentLocksCopy)
         {
-            await ReleaseSingleCallLock(l);
+            await ReleaseSingleCallLock(transportId);
         }
 
         currentLocks.Clear();

@@ -79,8 +79,8 @@ namespace Fenlario.NET.Sdk.Modules.EasyCallControl.Helpers
                     var message = string.Join(
                         ", ",
                         signalList.Select(
-                            (type, value) =>
-                                $"{type}: {value}"
+                            (signal, index) =>
+                                $"{signal}: {index}"
                         )
                         .ToArray()
                     );
