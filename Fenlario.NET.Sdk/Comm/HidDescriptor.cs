@@ -38,7 +38,7 @@ namespace Fenlario.NET.Sdk.Comm
          // Key layout: usage in the low 16 bits, page in bits 16-47, report type from bit 48. E.g.
          // page 0x0C, usage 0xE9, Output packs 0xE9 | 0xC0000 | type<<48. A usage wider than 16
          // bits or a negative int would overlap the page bits.
-         return ((long)usagePage << 16) | (int)usage | ((long)type << 48);
+         return ((long)usagePage << 16) | usage | ((long)type << 48);
       }
 
       public int Count => supportedUsages.Count;

@@ -132,7 +132,7 @@ namespace Fenlario.NET.Sdk.Comm
          catch (Exception e)
          {
             // An exception from a subscriber's OnNext lands here and shuts down event delivery.
-            OnFatalError($"An unexpected error while processing a " + evt.Event + " Fenlario Device Connector event cause the SDK to terminate", e);
+            OnFatalError("An unexpected error while processing a " + evt.Event + " Fenlario Device Connector event cause the SDK to terminate", e);
          }
 
          return false;

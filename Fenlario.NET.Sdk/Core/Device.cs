@@ -57,7 +57,7 @@ namespace Fenlario.NET.Sdk.Core
                     }
                     catch (Exception e)
                     {
-                        logger.Error(e, $"Failed to set device on connection.");
+                        logger.Error(e, "Failed to set device on connection.");
                     }
                 })
                 .Publish();

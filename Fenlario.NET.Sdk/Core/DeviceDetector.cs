@@ -70,7 +70,7 @@ namespace Fenlario.NET.Sdk.Core
         /// </summary>
         private static IDeviceId CreateDeviceId(IConnectionEvent connectionEvent) =>
             connectionEvent.SupportsGnp()
-                ? (IDeviceId)new DeviceId(connectionEvent.Vid, connectionEvent.SerialNumbers.ToArray())
+                ? new DeviceId(connectionEvent.Vid, connectionEvent.SerialNumbers.ToArray())
                 : new TransportDeviceId(connectionEvent.TransportId);
 
         private IDevice CreateDevice(

@@ -89,8 +89,7 @@ namespace Fenlario.NET.Sdk.Core
             }
 
             var locator = CreateDeviceConnectorLocator(config?.DeviceDiscovery, sdkConfiguration.DeviceConnector);
-            var result = new DeviceConnectorFactory(locator, config?.DeviceDiscovery ?? new DeviceDiscoveryConfiguration());
-            return result;
+            return new DeviceConnectorFactory(locator, config?.DeviceDiscovery ?? new DeviceDiscoveryConfiguration());
         }
 
         private static IDeviceConnectorLocator CreateDeviceConnectorLocator(DeviceDiscoveryConfiguration? deviceDiscovery, DeviceConnectorConfiguration config)
@@ -126,8 +125,7 @@ namespace Fenlario.NET.Sdk.Core
             var connectionEventFactory = new ConnectionEventFactory(logger, serialNumberReader, NoReplyRetryStrategy.RetryAfter(NackSubcommand.IllegalAddr));
             var childDetectFactory = new ChildConnectionDetectorFactory(logger, connectionEventFactory, connectionFactory);
             var detector = new ConnectionDetector(connectionDetector, childDetectFactory);
-            var result = new DeviceDetector(detector, logger);
-            return result;
+            return new DeviceDetector(detector, logger);
         }
     }
 }

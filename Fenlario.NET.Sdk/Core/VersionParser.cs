@@ -11,8 +11,7 @@ namespace Fenlario.NET.Sdk.Core
         public SemanticVersion Parse(string versionString)
         {
             var segments = versionString.Split('-');
-            var parsedVersion = string.Join(".", segments[0].Split('.').Take(3));
-            versionString = parsedVersion;
+            versionString = string.Join(".", segments[0].Split('.').Take(3));
             
             if (segments.Length > 1)
             {

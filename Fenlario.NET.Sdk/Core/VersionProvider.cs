@@ -49,9 +49,8 @@ namespace Fenlario.NET.Sdk.Core
 
         private static string GetAssemblyVersion()
         {
-            var version = typeof(Api).Assembly
+            return typeof(Api).Assembly
                 .GetCustomAttributes<AssemblyInformationalVersionAttribute>().FirstOrDefault().InformationalVersion;
-            return version;
         }
 
         /// <summary>

@@ -149,11 +149,10 @@ namespace Fenlario.NET.Sdk.Comm.Hid
         {
             if(itemInfo.HidValueType != HidValueType.Relative)
             {
-                return false; // keep
+                return false;
             }
 
-            var isNonZero = report.Data[0] != 0;
-            return isNonZero;
+            return report.Data[0] != 0;
         }
 
         /// <summary>
@@ -166,7 +165,7 @@ namespace Fenlario.NET.Sdk.Comm.Hid
         {
             if(itemInfo.HidValueType != HidValueType.Absolute)
             {
-                return false; // keep
+                return false;
             }
 
             var isNew = true;

@@ -18,8 +18,7 @@ namespace Fenlario.NET.Sdk.Core.Types
         public ChannelCollection(IEnumerable<ICommunicationChannel> channels)
         {
             // Duplicate concrete channel types make ToDictionary throw.
-            var result = channels.ToDictionary(c => c.GetType(), c => c);
-            this.channels = result;
+            this.channels = channels.ToDictionary(c => c.GetType(), c => c);
         }
 
         public void Dispose()

@@ -152,8 +152,7 @@ namespace Fenlario.NET.Sdk.Modules.CallControl
             // Taking the lock while it is held throws rather than returning false; false means the
             // device refused it.
             CheckCallLockNotHeld("Trying to take the call lock, but it is already held!");
-            var lockWasTaken = await callLock.TryTakeCallLock();
-            return lockWasTaken;
+            return await callLock.TryTakeCallLock();
         }
         
         private void CheckHasDisconnected()

@@ -39,9 +39,7 @@ internal class ConnectionCallLock : IConnectionCallLock
         
         transport.WriteAction(actionRequestCallLock);
         // There is no timeout here, so this waits until a matching response arrives.
-        var result = await callLockResponseObs.FirstAsync();
-
-        return result;
+        return await callLockResponseObs.FirstAsync();
     }
 
     public async Task ReleaseCallLock(string transportId)

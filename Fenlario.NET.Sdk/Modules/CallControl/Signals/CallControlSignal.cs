@@ -29,8 +29,7 @@ namespace Fenlario.NET.Sdk.Modules.CallControl.Signals
         /// </summary>
         private static ValueChangeType ConvertHidValueType(HidValueType hidValueType)
         {
-            var valueChangeType = new ValueChangeType();
-            Enum.TryParse(hidValueType.ToString(), true,out valueChangeType);
+            Enum.TryParse(hidValueType.ToString(), true, out ValueChangeType valueChangeType);
             return valueChangeType;
         }
 

@@ -30,8 +30,7 @@ namespace Fenlario.NET.Sdk.Modules.EasyCallControl.Commands
                 try
                 {
                     // A synchronous throw from command() is caught the same way as a faulted task.
-                    var maybeTask = command();
-                    await maybeTask;
+                    await command();
                     taskCompletion.TrySetResult(true);
                 }
                 catch (Exception exception)

@@ -73,7 +73,7 @@ internal class HoldHandler
 
             var isHooked           = newHoldState == HoldState.NotOnHold;
             var isOnHold           = newHoldState == HoldState.OnHold;
-            var awaitedSignalTypes = new ValueTuple<SignalType, bool>[] { (SignalType.HookSwitch, isHooked) };
+            var awaitedSignalTypes = new[] { (SignalType.HookSwitch, isHooked) };
 
             // Listening is replayed and made hot before any command is sent, so a hook signal that
             // arrives at once is not lost.

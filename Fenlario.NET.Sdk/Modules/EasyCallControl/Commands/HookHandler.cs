@@ -88,11 +88,11 @@ internal class HookHandler
         
         if (_callState.CurrentState.OngoingCalls == 0)
         {
-            throw new SdkUsageException($"Cannot end call as there are no calls in progress.");
+            throw new SdkUsageException("Cannot end call as there are no calls in progress.");
         }
         
-        // Non-short-circuit OR: both operands are evaluated, and either one ends every call.
-        if (_callState.CurrentState.OngoingCalls == 1 | endAll)
+        // Either the last call or an end-all request ends every call.
+        if (_callState.CurrentState.OngoingCalls == 1 || endAll)
         {
             await EndAllCalls();
         }
