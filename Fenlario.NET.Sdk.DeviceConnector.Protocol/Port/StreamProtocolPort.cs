@@ -31,7 +31,7 @@ namespace Fenlario.NET.Sdk.DeviceConnector.Protocol.Port
                 string input = await port.Read(cancellationToken);
                 return serializer.Deserialize(input);
             }
-            catch (EndOfStreamException e)
+            catch (EndOfStreamException)
             {
                 throw new OtherEndClosedStreamException(
                     $"The {otherEndName} has closed its stream. It likely means it has terminated.");

@@ -36,10 +36,10 @@ namespace Fenlario.NET.Sdk.DeviceConnector.Protocol.Serializer
             }
 
             // The tag value is compared as text against the Makers keys.
-            var jswi = jSwitchValue.ToString();
-            if (!Makers.TryGetValue(jswi, out var maker))
+            var switchValue = jSwitchValue.ToString();
+            if (!Makers.TryGetValue(switchValue, out var maker))
             {
-                return MakeDefault(jswi, JsonSerializer.Serialize(jObject));
+                return MakeDefault(switchValue, JsonSerializer.Serialize(jObject));
             }
 
             var value = maker();
