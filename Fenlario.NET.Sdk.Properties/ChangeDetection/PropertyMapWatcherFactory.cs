@@ -47,13 +47,13 @@ internal class PropertyMapWatcherFactory : IPropertyMapWatcherFactory
             }
         }
 
-        // Evenly sveed out the poll requests over the poll interval to 
+        // Evenly spread out the poll requests over the poll interval to
         // avoid querying all properties simultaneously
         for (var i = 0; i < pollingProperties.Count; i++)
         {
             // Offsets are i·interval/n. With 4 properties and 10 s they are 0, 2.5, 5 and 7.5 s.
-            var double_i = i * DefaultPollingInterval.TotalMilliseconds / pollingProperties.Count;
-            var offset = TimeSpan.FromMilliseconds(double_i);
+            var offsetMilliseconds = i * DefaultPollingInterval.TotalMilliseconds / pollingProperties.Count;
+            var offset = TimeSpan.FromMilliseconds(offsetMilliseconds);
             var schedule = new PollingSchedule(DefaultPollingInterval, offset);
             monitors.Add(new PollingPropertyMonitor(pollingProperties[i], schedule));
         }

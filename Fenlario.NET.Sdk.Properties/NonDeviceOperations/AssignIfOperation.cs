@@ -11,20 +11,20 @@ namespace Fenlario.NET.Sdk.Properties.NonDeviceOperations;
 /// </summary>
 internal class AssignIfOperation : IOperation
 {
-    private readonly JsonNode? defintion;
+    private readonly JsonNode? definition;
     private readonly string condition;
     private readonly string thenVarName;
     private readonly string elseVarName;
     private readonly string output;
 
     public AssignIfOperation(string condition, string thenVarName, string elseVarName, string output,
-        JsonNode? defintion)
+        JsonNode? definition)
     {
         this.condition = condition;
         this.thenVarName = thenVarName;
         this.elseVarName = elseVarName;
         this.output = output;
-        this.defintion = defintion;
+        this.definition = definition;
     }
 
     public IEnumerable<IOperation> Flatten()
@@ -36,10 +36,10 @@ internal class AssignIfOperation : IOperation
     {
         // All three variables are required even though only one branch is used, so a missing
         // branch variable fails even when it would not be chosen.
-        JsonNode? conditionVar = ctx.GetMandatory(condition, defintion);
-        JsonNode then = ctx.GetMandatory(thenVarName, defintion);
-        JsonNode @else = ctx.GetMandatory(elseVarName, defintion);
-        if (conditionVar.GetVariableAs<bool>(defintion))
+        JsonNode? conditionVar = ctx.GetMandatory(condition, definition);
+        JsonNode then = ctx.GetMandatory(thenVarName, definition);
+        JsonNode @else = ctx.GetMandatory(elseVarName, definition);
+        if (conditionVar.GetVariableAs<bool>(definition))
         {
             // The chosen node is stored as is, not cloned.
             ctx[output] = then;

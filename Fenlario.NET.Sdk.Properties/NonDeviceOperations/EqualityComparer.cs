@@ -10,21 +10,21 @@ namespace Fenlario.NET.Sdk.Properties.NonDeviceOperations;
 /// </summary>
 internal class EqualityComparer
 {
-    private readonly JsonNode? defintion;
+    private readonly JsonNode? definition;
     private readonly string compare;
     private readonly string compareTo;
 
-    public EqualityComparer(string compare, string compareTo, JsonNode? defintion)
+    public EqualityComparer(string compare, string compareTo, JsonNode? definition)
     {
         this.compare = compare;
         this.compareTo = compareTo;
-        this.defintion = defintion;
+        this.definition = definition;
     }
 
     public bool IsSatisfiedIn(Context ctx)
     {
-        JsonNode? valueA = ctx.GetMandatory(compare, defintion);
-        JsonNode? valueB = ctx.GetMandatory(compareTo, defintion);
+        JsonNode? valueA = ctx.GetMandatory(compare, definition);
+        JsonNode? valueB = ctx.GetMandatory(compareTo, definition);
 
         JsonValueKind aKind = valueA.GetValueKind();
         JsonValueKind bKind = valueB.GetValueKind();
