@@ -26,15 +26,13 @@ public class PropertyValueTranslator : IPropertyValueTranslator
 
     private PropertyValue ToPropertyValue(JsonNode jsonNode, JsonSchema schema)
     {
-        PropertyValue mapped = jsonNode switch
+        return jsonNode switch
         {
             JsonObject jsonObject => CreateObjectValue(jsonObject, schema),
             JsonArray  jsonArray  => CreateArrayValue(jsonArray, schema),
             JsonValue  jsonValue  => CreatePrimitiveValue(jsonValue, schema),
             _                     => throw new PropertyValueException($"Unknown JSON node type: {jsonNode?.GetType().Name ?? "null"}")
         };
-
-        return mapped;
     }
 
     public JsonNode ToJsonValue(PropertyValue value)
@@ -52,7 +50,7 @@ public class PropertyValueTranslator : IPropertyValueTranslator
     internal JsonNode ToUnvalidatedJsonValue(PropertyValue value)
     {
         // UnitPropertyValue has no arm here, so it reaches the default arm and throws.
-        JsonNode jsonNode = value switch
+        return value switch
         {
             BooleanPropertyValue booleanValue => JsonValue.Create(booleanValue.Value),
             StringPropertyValue stringValue   => JsonValue.Create(stringValue.Value),
@@ -63,8 +61,6 @@ public class PropertyValueTranslator : IPropertyValueTranslator
             JsonPropertyValue jsonPropertyValue    => jsonPropertyValue.Value,
             _                                 => throw new PropertyValueException($"Unknown property value {value.GetType().Name}"),
         };
-
-        return jsonNode;
     }
 
     private static Func<JsonSchema, string> WrongDeserializeTypeErrorMsg(string readType)
@@ -97,20 +93,18 @@ public class PropertyValueTranslator : IPropertyValueTranslator
         // JsonElement, handled below.
         var value = jsonValue.GetValue<object>();
 
-        var mapped = value switch
+        return value switch
         {
             bool    booleanValue          => new BooleanPropertyValue(booleanValue),
             // See https://github.com/dotnet/runtime/issues/28393
-            byte    byteValue             => CreateNumericValue((double) byteValue, schema),
-            int     integerValue          => CreateNumericValue((double) integerValue, schema),
-            uint    uintegerValue         => CreateNumericValue((double) uintegerValue, schema),
+            byte    byteValue             => CreateNumericValue(byteValue, schema),
+            int     integerValue          => CreateNumericValue(integerValue, schema),
+            uint    uintegerValue         => CreateNumericValue(uintegerValue, schema),
             double  numberValue           => CreateNumericValue(numberValue, schema),
             string  stringValue           => new StringPropertyValue(stringValue),
             JsonElement element           => FromJsonElement(element, schema),
             _                             => throw new PropertyValueException($"Invalid property value type '{value.GetType().Name}'")
         };
-
-        return mapped;
     }
 
     private static PropertyValue FromJsonElement(JsonElement element, JsonSchema schema)

@@ -5,5 +5,5 @@ internal static class StringExtensions
     /// <summary>
     /// False for null, empty and whitespace-only strings such as "  ".
     /// </summary>
-    public static bool NotEmpty(this string s) => !string.IsNullOrWhiteSpace(s) && !string.IsNullOrEmpty(s);
+    public static bool NotEmpty(this string s) => !string.IsNullOrWhiteSpace(s);
 }

@@ -54,5 +54,5 @@ internal sealed class ChangeEventMonitor : IPropertyMonitor
     }
 
     public IProperty Property { get; }
-    public System.IObservable<PropertyUpdate> PropertyChanged { get; }
+    public IObservable<PropertyUpdate> PropertyChanged { get; }
 }

@@ -36,7 +36,7 @@ internal sealed class DeviceEventsController : IDeviceEventsController
         {
             return false;
         }
-        catch (Fenlario.NET.Sdk.GnProtocol.NackException)
+        catch (NackException)
         {
             return false;
         }

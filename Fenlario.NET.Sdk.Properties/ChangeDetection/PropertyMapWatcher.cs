@@ -17,10 +17,9 @@ internal sealed class PropertyMapWatcher : IPropertyMapWatcher
     {
         this.propertyMonitors = propertyMonitors.ToArray();
 
-        var propertyChanges = Observable
+        PropertyChanges = Observable
             .Merge(this.propertyMonitors.Select(monitor => monitor.PropertyChanged))
             .TakeUntil(device.OnDisconnect);
-        PropertyChanges = propertyChanges;
     }
 
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -12,7 +13,7 @@ internal static class OperationCompilerExtensions
     /// only then.
     /// </summary>
     public static IOperation CompileSequenceLazy(this ICompiler<IOperation> compiler,
-        System.Collections.Generic.IEnumerable<JsonNode> definitions)
+        IEnumerable<JsonNode> definitions)
     {
         return new LazyOperation(() => new SequentialOperation(compiler.CompileRange(definitions).ToArray()));
     }

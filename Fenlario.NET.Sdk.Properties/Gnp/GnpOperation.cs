@@ -32,11 +32,10 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
 
         protected GnpOperation(Subcommand subcommand, Address? address, IByteConverter convert, JsonNode? srcJson) {
             Subcommand = subcommand;
-            GnpAddress = address;
             Convert = convert;
             SrcJson = srcJson;
 
-            // Normalises the address through Address.Get, replacing the value assigned above.
+            // Normalises the address through Address.Get.
             GnpAddress = address != null ? Address.Get((byte)address) : null;
         }
 

@@ -66,12 +66,10 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
 
         public static IOperation CreateWrite(JsonObject json, ICompiler<IByteConverter> converterCompiler) {
             var subcommand = ReadSubcommand(json);
-            var gnpOperation = new GnpWrite(subcommand, json.GetValueOrDefault("address")?.ToGnpAddress(),
+            return new GnpWrite(subcommand, json.GetValueOrDefault("address")?.ToGnpAddress(),
                 json.MapEntryOrDefault("convert", conv => converterCompiler.Compile(conv), new EmptyByteConverter()),
                 json.GetValueOrDefault("variableName", "return")!.GetValue<string>(),
                 srcJson: json);
-
-            return gnpOperation;
         }
 
         /// <summary>
@@ -92,19 +90,17 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
 
         public static IOperation CreateSendEvent(JsonObject json, ICompiler<IByteConverter> converterCompiler) {
             var subcommand = ReadSubcommand(json);
-            var gnpOperation = new GnpSendEvent(subcommand, json.GetValueOrDefault("address")?.ToGnpAddress(),
+            return new GnpSendEvent(subcommand, json.GetValueOrDefault("address")?.ToGnpAddress(),
                 json.MapEntryOrDefault("convert", conv => converterCompiler.Compile(conv), new EmptyByteConverter()),
                 json.GetValueOrDefault("variableName", "return")!.GetValue<string>(),
                 srcJson: json);
-
-            return gnpOperation;
         }
 
         /// <summary>
         /// Both ids are read as ints and truncated to bytes, so 256 is read as 0.
         /// </summary>
         static Subcommand ReadSubcommand(JsonObject json) {
-            return Command.Get(((byte)json["command"]!.GetValue<int>())).GetSubcommand((byte)json["subcommand"]!.GetValue<int>());
+            return Command.Get((byte)json["command"]!.GetValue<int>()).GetSubcommand((byte)json["subcommand"]!.GetValue<int>());
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
 
         private async Task UpdateContextFromRead(Context ctx, IDevice device) {
             var deviceChannel = GetDefaultGnpChannel(device);
-            var result = (await deviceChannel.ReadFromConfigurableAddress(GnpAddress!, Subcommand, GetReadParameters(ctx)));
+            var result = await deviceChannel.ReadFromConfigurableAddress(GnpAddress!, Subcommand, GetReadParameters(ctx));
             ctx[OutputVariable] = Convert.Deserialize(result.GetBytes());
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Fenlario.NET.Sdk.Core.Types;
 using Fenlario.NET.Sdk.GnProtocol;
 using Fenlario.NET.Sdk.Utilities;
@@ -13,7 +14,7 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
     internal class GnpWrite : GnpOperation {
         private readonly string src;
 
-        public GnpWrite(Subcommand subcommand, Address? address, IByteConverter convert, string src, System.Text.Json.Nodes.JsonNode? srcJson)
+        public GnpWrite(Subcommand subcommand, Address? address, IByteConverter convert, string src, JsonNode? srcJson)
             : base(subcommand, address, convert, srcJson) {
             this.src = src;
         }
@@ -58,14 +59,14 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
             this.initialTimeout = initialTimeout;
         }
 
-        public System.Threading.Tasks.Task Retry(Func<System.Threading.Tasks.Task> task) {
+        public Task Retry(Func<Task> task) {
             return Retry<int>(async () => {
                 await task();
                 return 0;
             });
         }
 
-        public async System.Threading.Tasks.Task<T> Retry<T>(Func<System.Threading.Tasks.Task<T>> task) {
+        public async Task<T> Retry<T>(Func<Task<T>> task) {
             var retries = 0;
             while (true) {
                 try {
@@ -77,7 +78,7 @@ namespace Fenlario.NET.Sdk.Properties.Gnp {
                     if (!ShouldRetryAfter(ex) || retries > maxRetryAttempts) {
                         throw;
                     }
-                    await System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(retries * retries * initialTimeout.TotalMilliseconds));
+                    await Task.Delay(TimeSpan.FromMilliseconds(retries * retries * initialTimeout.TotalMilliseconds));
                 }
             }
         }

@@ -38,7 +38,7 @@ internal class HidOperationCompiler : SwitchCompiler<IOperation>
     {
         var usage = json["usage"].AsInt(json);
         Usage[] usages = json["usagePages"]!.AsArray()
-            .Select(page => Usage.Get(page.AsInt(json), usage!))
+            .Select(page => Usage.Get(page.AsInt(json), usage))
             .ToArray();
         // With no "convert" entry the empty converter is used.
         IByteConverter convert = json.MapEntryOrDefault(
@@ -48,8 +48,7 @@ internal class HidOperationCompiler : SwitchCompiler<IOperation>
         );
         // Without "variableName" the result is stored under "return".
         var dst = json.GetValueOrDefault("variableName", "return")!.GetValue<string>();
-        var operation = new HidEventOperation(usages, convert, dst);
-        return operation;
+        return new HidEventOperation(usages, convert, dst);
     }
 
     /// <summary>

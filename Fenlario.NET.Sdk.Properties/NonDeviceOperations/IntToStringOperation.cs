@@ -33,8 +33,7 @@ internal class IntToStringOperation : IOperation
         JsonNode? inp = ctx.GetMandatory(input, definition);
         var res = inp!.GetValue<int>();
         // Uses the current culture, which can add a minus sign other than '-' for negatives.
-        string str = res.ToString();
-        ctx[output] = str;
+        ctx[output] = res.ToString();
         return Observable.Return(ctx);
     }
 }
